@@ -793,6 +793,7 @@ namespace zendaVel.Xml
     }
     public void RollBack()
     {
+      _DSXml.Clear();
       _DSXml.ReadXml(_XmlFileName);
     }
     #region "Helper Methods"
