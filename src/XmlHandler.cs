@@ -96,8 +96,7 @@ namespace zendaVel.Xml
     {
       try
       {
-        DataSet dsXml = new DataSet();
-        dsXml = ConvertXMLToDataSet(pXmlStructure);
+        DataSet dsXml = ConvertXMLToDataSet(pXmlStructure);
         if (dsXml.Tables.Count != 1)
           throw new Exception("Invalid xml structure");
         string[] vFieldNames = new string[dsXml.Tables[0].Columns.Count];
@@ -905,8 +904,7 @@ namespace zendaVel.Xml
     {
       try
       {
-        DataSet dsXml = new DataSet();
-        dsXml = ConvertXMLToDataSet(pXml);
+        DataSet dsXml = ConvertXMLToDataSet(pXml);
         if (dsXml.Tables.Count != 1)
           throw new Exception("Invalid xml");
         if (_IsIdentity)
