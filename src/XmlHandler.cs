@@ -985,7 +985,7 @@ namespace zendaVel.Xml
           if (_IsKeyField)
           {
             DataColumn[] vKeys = _DSXml.Tables[0].PrimaryKey;
-            DataColumn vDataColumn = (DataColumn)vKeys.GetValue(0);
+            DataColumn vDataColumn = vKeys[0];
             vKeyName = vDataColumn.ColumnName;
           }
           _DSXml = dsTemp;
