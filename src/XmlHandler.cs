@@ -446,7 +446,7 @@ namespace zendaVel.Xml
     }
     #endregion
     #region "Select Methods"
-    #region "DataSet Returnning"
+    #region "DataSet Returning"
     public DataSet Select()
     {
       try
@@ -497,7 +497,7 @@ namespace zendaVel.Xml
       return Select(pFilter);
     }
     #endregion
-    #region "DataTable Returninng"
+    #region "DataTable Returning"
     public DataTable SelectAsDataTable()
     {
       try
